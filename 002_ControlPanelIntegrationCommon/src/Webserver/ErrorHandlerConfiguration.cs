@@ -1,0 +1,7 @@
+namespace ControlPanelIntegrationCommon.Webserver
+{
+  public class ErrorHandlerConfiguration
+  {
+    public NLog.Logger Log { get; set; }
+  }
+}
