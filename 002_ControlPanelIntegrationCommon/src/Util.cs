@@ -1,4 +1,3 @@
-using ControlPanelIntegrationCommon.Utilities.Net;
 using System;
 using System.Linq;
 using System.IO;
@@ -32,7 +31,7 @@ namespace ControlPanelIntegrationCommon
       {
         System.Net.Mail.SmtpClient smtpClient = new System.Net.Mail.SmtpClient("smtp.mailrelay.example", 587);
 
-        smtpClient.Credentials = new System.Net.NetworkCredential(ControlPanelIntegrationCommon.Common.Encryption.Decrypt("Tfh8un5WQ0uMG5K7EXhumD=="), ControlPanelIntegrationCommon.Common.Encryption.Decrypt("82zrt/POXQZJXhcwKEyeVp/G0dKzOxhuEIoVe8OcPHV="));
+        smtpClient.Credentials = new System.Net.NetworkCredential(Common.Encryption.Decrypt("Tfh8un5WQ0uMG5K7EXhumD=="), Common.Encryption.Decrypt("82zrt/POXQZJXhcwKEyeVp/G0dKzOxhuEIoVe8OcPHV="));
         smtpClient.DeliveryMethod = System.Net.Mail.SmtpDeliveryMethod.Network;
         smtpClient.Timeout = 60000;
         smtpClient.EnableSsl = false;
