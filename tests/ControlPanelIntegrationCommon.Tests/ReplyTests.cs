@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading.Tasks;
 using System.Web.Http;
+using System.Web.Http.Dispatcher;
 using ControlPanelIntegrationCommon.Webserver;
 using Microsoft.Owin;
 using Microsoft.Owin.Hosting;
@@ -47,9 +50,19 @@ namespace ControlPanelIntegrationCommon.Tests
 
     public class ReplyTests
     {
+        /// <summary>
+        /// Web API looks for controllers in this assembly only: Common's PowerShell types need
+        /// System.Management.Automation, which Mono lacks, and fail to load when scanned.
+        /// </summary>
+        private class ControllerAssembly : IAssembliesResolver
+        {
+            public ICollection<Assembly> GetAssemblies() => new[] { typeof(ItemsController).Assembly };
+        }
+
         private static async Task<HttpResponseMessage> getFromApi(string action, bool unwrap = false)
         {
             var configuration = new HttpConfiguration();
+            configuration.Services.Replace(typeof(IAssembliesResolver), new ControllerAssembly());
             configuration.Routes.MapHttpRoute("default", "{controller}/{action}");
             using (var client = new HttpClient(new HttpServer(configuration)))
             {
