@@ -3,6 +3,7 @@ using NLog.Config;
 using NLog.Targets;
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 
 namespace ControlPanelIntegrationCommon
@@ -35,7 +36,8 @@ namespace ControlPanelIntegrationCommon
             var databaseTarget = new DatabaseTarget("database")
             {
                 DBProvider = "System.Data.SQLite.SQLiteConnection, System.Data.SQLite",
-                ConnectionString = DB.LOG_CONNECTION_STRING,
+                // The same database file as DB's.
+                ConnectionString = $@"Data Source=C:\ProgramData\{Process.GetCurrentProcess().ProcessName}\integrationtools.db;Version=3;",
                 CommandText = $"INSERT INTO LogEntries ({string.Join(",", columns.Keys)}) VALUES ({string.Join(",", columns.Keys.Select(c => "@" + c))})"
             };
             foreach (var column in columns)
@@ -47,7 +49,7 @@ namespace ControlPanelIntegrationCommon
             LogManager.Configuration = configuration;
             Log = LogManager.GetLogger(nameof(ControlPanelIntegrationCommon));
 
-            // The database and its tables must exist before the first message is written; a
+            // The database's folder and tables must exist before the first message is written; a
             // failure is logged rather than thrown, so logging to the console still works.
             try
             {
