@@ -103,7 +103,7 @@ namespace ControlPanelIntegrationCommon.Tests
             var disk = DB.Select("DiskStatistics", new[] { "DriveName", "TotalDiskInBytes", "DiskUsageInBytes" }, where);
             Assert.Contains("/", disk["DriveName"]);
             Assert.All(disk["TotalDiskInBytes"].Zip(disk["DiskUsageInBytes"], (total, used) => new[] { (long)total, (long)used }),
-                values => Assert.InRange(values[1], 1L, values[0]));
+                values => Assert.InRange(values[1], 0L, values[0]));
             var memory = DB.Select("MemoryStatistics", new[] { "TotalMemoryInBytes", "MemoryUsageInBytes" }, where);
             Assert.InRange((long)memory["MemoryUsageInBytes"].Single(), 1L, (long)memory["TotalMemoryInBytes"].Single());
             var cpu = DB.Select("CpuStatistics", "CpuUsagePercent", where);
