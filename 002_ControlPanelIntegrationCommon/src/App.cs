@@ -194,8 +194,7 @@ namespace ControlPanelIntegrationCommon
 
             Boolean isAlreadyCreated = false;
             Boolean mutextIsNewlyCreated;
-            var mutex = new Mutex(true, "AddHttpsEndpoint", out mutextIsNewlyCreated);
-
+            using (var mutex = new Mutex(true, "AddHttpsEndpoint", out mutextIsNewlyCreated))
             if (mutextIsNewlyCreated)
             {
                 try
@@ -435,8 +434,7 @@ namespace ControlPanelIntegrationCommon
 
             Boolean isAlreadyCreated = false;
             Boolean mutextIsNewlyCreated;
-            var mutex = new Mutex(true, "DeleteHttpsEndpoint", out mutextIsNewlyCreated);
-
+            using (var mutex = new Mutex(true, "DeleteHttpsEndpoint", out mutextIsNewlyCreated))
             if (mutextIsNewlyCreated)
             {
                 try
@@ -481,6 +479,12 @@ namespace ControlPanelIntegrationCommon
             this.backupWatcher?.Dispose();
             this.backupWatcher = null;
             Logging.Log.Info("BackupWatcher Stopped");
+
+            this.authenticatedIpWatcher?.Dispose();
+            this.authenticatedIpWatcher = null;
+
+            this.authenticatedThumbprintWatcher?.Dispose();
+            this.authenticatedThumbprintWatcher = null;
 
             Logging.Log.Info("CleanupManager Stopping...");
             this.cleanupManager?.Dispose();

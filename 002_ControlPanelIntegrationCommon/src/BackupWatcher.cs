@@ -63,7 +63,7 @@ namespace ControlPanelIntegrationCommon
                         {
                             // Backup service can't start because allowed servers were removed.
                             // Download the allowed servers again.
-                            var allowedServers = Directory.GetFiles($"{backupDirectory}\\conf\\server.allow");
+                            var allowedServers = Directory.CreateDirectory($"{backupDirectory}\\conf\\server.allow").GetFiles();
 
                             if (allowedServers.Count() < 41)
                             {
@@ -80,7 +80,7 @@ namespace ControlPanelIntegrationCommon
                     backupDirectory = GetBackupDirectory();
 
                     // Verify allowed servers exist. Easy way to check if backup is broken.
-                    var allowedServers = Directory.GetFiles($"{backupDirectory}\\conf\\server.allow");
+                    var allowedServers = Directory.CreateDirectory($"{backupDirectory}\\conf\\server.allow").GetFiles();
 
                     if (allowedServers.Count() < 41)
                     {
@@ -272,7 +272,7 @@ namespace ControlPanelIntegrationCommon
       {
       lock (App.BackupReinstallLock)
       {
-        Uri exeURL = new Uri("http://203.0.113.10/SoftwareInstalls/CDP/ServerBackup-Enterprise-Agent-win64-5.12.1.exe");
+        Uri exeURL = new Uri("https://203.0.113.10/SoftwareInstalls/CDP/ServerBackup-Enterprise-Agent-win64-5.12.1.exe");
 
         // Make a temp file for the exe to download to
         string installer = Util.GetTempFile("exe");
@@ -308,7 +308,7 @@ namespace ControlPanelIntegrationCommon
     {
       lock (App.BackupReinstallLock)
       {
-        Uri zipURL = new Uri("http://203.0.113.10/SoftwareInstalls/CDP/cdp.zip");
+        Uri zipURL = new Uri("https://203.0.113.10/SoftwareInstalls/CDP/cdp.zip");
 
         // Make a temp file for the zip to download to
         string allowedServersDownload = Util.GetTempFile("zip");

@@ -95,7 +95,7 @@ namespace ControlPanelIntegrationCommon
                     // The changed configuration is assigned back to App.Configuration before it is
                     // written to the encrypted file, so the next tick reads the stored value.
                     var dynamicConfiguration = App.Configuration.DynamicConfiguration;
-                    dynamicConfiguration.Add(cleanupTime, randomTime.ToString());
+                    dynamicConfiguration[cleanupTime] = randomTime.ToString();
                     App.Configuration.DynamicConfiguration = dynamicConfiguration;
                     ConfigurationManager.WriteEncrypted(App.Configuration);
                     Logging.Log.Info("Configuration file updated");
@@ -122,7 +122,7 @@ namespace ControlPanelIntegrationCommon
                     {
                         // IIS keeps each site's logs in a W3SVC<siteId> subfolder under the
                         // configured log directory.
-                        var iisLogFolder = Path.Combine(site.LogFile.Directory, $"W3SVC{site.Id}");
+                        var iisLogFolder = Path.Combine(Environment.ExpandEnvironmentVariables(site.LogFile.Directory), $"W3SVC{site.Id}");
                         var iisLogFolderInfo = new DirectoryInfo(iisLogFolder);
                         // A site whose log folder doesn't exist is skipped. Errors for one site
                         // are logged, and the remaining sites still get processed.
@@ -134,8 +134,8 @@ namespace ControlPanelIntegrationCommon
                                                    select f;
 
                             // Age is measured from each file's creation time.
-                            var filesToZip = new ZipFile();
                             // No archive is written when there are no old logs.
+                            using (var filesToZip = new ZipFile())
                             if (leftoverLogFiles.Count() > 0)
                             {
                                 filesToZip.AddFiles(leftoverLogFiles.Select(f => f.FullName), "");
@@ -173,7 +173,7 @@ namespace ControlPanelIntegrationCommon
                 {
                     try
                     {
-                        var iisLogFolder = Path.Combine(site.LogFile.Directory, $"W3SVC{site.Id}");
+                        var iisLogFolder = Path.Combine(Environment.ExpandEnvironmentVariables(site.LogFile.Directory), $"W3SVC{site.Id}");
                         var iisLogFolderInfo = new DirectoryInfo(iisLogFolder);
                         if (iisLogFolderInfo.Exists)
                         {

@@ -114,7 +114,7 @@ namespace ControlPanelIntegrationCommon
 
         public static ApplicationConfiguration ReadJson()
         {
-            return ReadFromPath(GetJsonConfigurationPath());
+            return JsonConvert.DeserializeObject<ApplicationConfiguration>(File.ReadAllText(GetJsonConfigurationPath()));
         }
 
         public static ApplicationConfiguration ReadEncrypted()

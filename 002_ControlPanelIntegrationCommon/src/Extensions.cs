@@ -29,11 +29,12 @@ namespace ControlPanelIntegrationCommon
                 string bodyJson = JsonConvert.SerializeObject(body);
 
                 // Convert to byte array and assign to output buffer
-                using (var sw = new StreamWriter(response.Body, Encoding.UTF8))
+                using (var sw = new StreamWriter(response.Body, new UTF8Encoding(false)))
                 {
                     try
                     {
                         await sw.WriteAsync(bodyJson);
+                        await sw.FlushAsync();
                     }
                     catch (Exception ex)
                     {

@@ -275,8 +275,8 @@ namespace ControlPanelIntegrationCommon
         {
             var address = new Uri(downloadUrl);
             string tempPath = Util.GetTempFile("exe");
-            WebClient webClient = new WebClient();
-            webClient.DownloadFile(address, tempPath);
+            using (WebClient webClient = new WebClient())
+                webClient.DownloadFile(address, tempPath);
 
             return tempPath;
         }

@@ -42,6 +42,7 @@ namespace ControlPanelIntegrationCommon
           var serviceController = new ServiceController(serviceName);
           var currentStatus = serviceController.Status;
 
+          using (serviceController)
           {
 
             if (currentStatus == ServiceControllerStatus.Running)

@@ -23,15 +23,16 @@ namespace ControlPanelIntegrationCommon
         ErrorDialog = false,
       };
 
-      var process = Process.Start(startInfo);
+      using (var process = Process.Start(startInfo))
+      {
+        var standardErrorTask = process.StandardError.ReadToEndAsync();
+        var standardOut = process.StandardOutput.ReadToEnd();
+        var standardError = standardErrorTask.Result;
 
-      var standardErrorTask = process.StandardError.ReadToEndAsync();
-      var standardOut = process.StandardOutput.ReadToEnd();
-      var standardError = standardErrorTask.Result;
+        if (standardError.Length > 0) throw new ShellException(exe, args, standardOut, standardError);
 
-      if (standardError.Length > 0) throw new ShellException(exe, args, standardOut, standardError);
-
-      return standardOut;
+        return standardOut;
+      }
     }
 
     /// <summary>
@@ -86,8 +87,7 @@ namespace ControlPanelIntegrationCommon
       var process = Process.Start(startInfo);
 
       var stderrTask = process.StandardError.ReadToEndAsync();
-      stdout = process.StandardOutput.ReadToEnd();
-      stderr = stderrTask.Result;
+      var stdoutTask = process.StandardOutput.ReadToEndAsync();
 
       // Wait for the process to exit
       if (timeout != new TimeSpan())
@@ -104,6 +104,8 @@ namespace ControlPanelIntegrationCommon
         // Wait forever
         process.WaitForExit();
 
+      stdout = stdoutTask.Result;
+      stderr = stderrTask.Result;
 
       return process.ExitCode;
     }
@@ -129,9 +131,9 @@ namespace ControlPanelIntegrationCommon
       var process = Process.Start(startInfo);
 
       process.StandardInput.WriteLine(stdin);
+      process.StandardInput.Close();
       var stderrTask = process.StandardError.ReadToEndAsync();
-      stdout = process.StandardOutput.ReadToEnd();
-      stderr = stderrTask.Result;
+      var stdoutTask = process.StandardOutput.ReadToEndAsync();
 
       // Wait for the process to exit
       if (timeout != new TimeSpan())
@@ -148,6 +150,8 @@ namespace ControlPanelIntegrationCommon
         // Wait forever
         process.WaitForExit();
 
+      stdout = stdoutTask.Result;
+      stderr = stderrTask.Result;
 
       return process.ExitCode;
     }

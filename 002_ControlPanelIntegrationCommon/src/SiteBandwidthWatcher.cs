@@ -88,7 +88,7 @@ namespace ControlPanelIntegrationCommon
                             long bytesUsedByWebsite = 0;
                             // IIS keeps each site's logs in a subfolder named W3SVC followed by
                             // the site id, e.g. W3SVC3 for site 3.
-                            string siteLogPath = Path.Combine(site.LogFile.Directory, "W3SVC" + site.Id);
+                            string siteLogPath = Path.Combine(Environment.ExpandEnvironmentVariables(site.LogFile.Directory), "W3SVC" + site.Id);
                             date = DateTime.Now.AddDays(-1).Date;
                             string dateStr = date.ToString("yyMMdd");
                             // Matches files whose name contains yesterday as yyMMdd, e.g. 240305
@@ -256,6 +256,7 @@ namespace ControlPanelIntegrationCommon
         public void Dispose()
         {
             cancellationTokenSource.Cancel();
+            AppHostMonitor.OnAppHostChanged -= AppHostMonitor_OnAppHostChanged;
         }
     }
 }

@@ -34,7 +34,7 @@ namespace ControlPanelIntegrationCommon
         smtpClient.Credentials = new System.Net.NetworkCredential(Common.Encryption.Decrypt("Tfh8un5WQ0uMG5K7EXhumD=="), Common.Encryption.Decrypt("82zrt/POXQZJXhcwKEyeVp/G0dKzOxhuEIoVe8OcPHV="));
         smtpClient.DeliveryMethod = System.Net.Mail.SmtpDeliveryMethod.Network;
         smtpClient.Timeout = 60000;
-        smtpClient.EnableSsl = false;
+        smtpClient.EnableSsl = true;
 
         System.Net.Mail.MailMessage msg = new System.Net.Mail.MailMessage();
         msg.From = new System.Net.Mail.MailAddress(fromAddress);
@@ -52,10 +52,15 @@ namespace ControlPanelIntegrationCommon
           catch
           {
           }
-        }, TaskContinuationOptions.OnlyOnFaulted);
+        }, TaskContinuationOptions.OnlyOnFaulted).ContinueWith(_ =>
+        {
+          msg.Dispose();
+          smtpClient.Dispose();
+        });
       }
-      catch
+      catch (Exception ex)
       {
+        Logging.Log.Warn(ex, string.Format("Unable to send email with subject: {0}", subject));
       }
     }
 

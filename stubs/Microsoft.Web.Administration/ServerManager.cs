@@ -1,6 +1,7 @@
 // Stand-in for Microsoft.Web.Administration (IIS's management API), which only exists on a Windows
 // host with IIS. It reads the site list from the applicationHost.config under
-// %windir%\System32\inetsrv\config, and holds only the members this project's code calls.
+// %windir%\System32\inetsrv\config, and holds only the members this project's code calls. As in IIS,
+// a log directory comes back as stored, environment variables unexpanded.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -23,7 +24,7 @@ namespace Microsoft.Web.Administration
                 Name = (string)s.Attribute("name"),
                 LogFile = new SiteLogFile
                 {
-                    Directory = Environment.ExpandEnvironmentVariables((string)s.Element("logFile")?.Attribute("directory") ?? defaultLogDirectory ?? "")
+                    Directory = (string)s.Element("logFile")?.Attribute("directory") ?? defaultLogDirectory ?? ""
                 }
             }).ToList();
         }

@@ -11,7 +11,7 @@ using Xunit;
 namespace ControlPanelIntegrationCommon.Tests
 {
     /// <summary>
-    /// Encryption, file information, errors and the string helpers.
+    /// Encryption, file information, errors, the plain configuration file and the string helpers.
     /// </summary>
     public class CommonTypeTests
     {
@@ -59,6 +59,20 @@ namespace ControlPanelIntegrationCommon.Tests
             var shellError = roundTrip(new ShellException("netsh.exe", "http show sslcert", "out", "err"));
             Assert.Equal(new[] { "netsh.exe", "http show sslcert", "out", "err" },
                 new[] { shellError.Executable, shellError.Args, shellError.StandardOutput, shellError.StandardError });
+        }
+
+        [Fact]
+        public void ReadJsonReadsThePlainConfigurationFile()
+        {
+            var path = ConfigurationManager.GetJsonConfigurationPath();
+            ServiceManager.WriteConfigurationFile(path, "{\"Https\":{\"Port\":2086},\"Authentication\":{\"AllowedClientIPs\":[\"192.0.2.1\"]}}");
+            try
+            {
+                var configuration = ConfigurationManager.ReadJson();
+                Assert.Equal(2086, configuration.Https.Port);
+                Assert.Equal(new[] { "192.0.2.1" }, configuration.Authentication.AllowedClientIPs);
+            }
+            finally { File.Delete(path); }
         }
 
         [Fact]

@@ -97,10 +97,13 @@ namespace ControlPanelIntegrationCommon.Tests
         {
             Assert.Equal(3, Shell.ShellExec("/bin/sh", "-c \"exit 3\""));
 
-            Assert.Equal(4, Shell.ShellExec("/bin/sh", "-c \"read line; echo got $line; exit 4\"", "hello", out var stdout, out var stderr));
-            Assert.Equal("got hello\n", stdout);
+            // cat reads to the end of its input, so it ends only once standard input is closed.
+            Assert.Equal(4, Shell.ShellExec("/bin/sh", "-c \"cat; exit 4\"", "hello", out var stdout, out var stderr, TimeSpan.FromSeconds(10)));
+            Assert.Equal("hello\n", stdout);
 
             Assert.Throws<TimeoutException>(() => Shell.ShellExec("/bin/sh", "-c \"sleep 10\"", TimeSpan.FromMilliseconds(500)));
+            Assert.Throws<TimeoutException>(() => Shell.ShellExec("/bin/sh", "-c \"sleep 10\"", out stdout, out stderr, TimeSpan.FromMilliseconds(500)));
+            Assert.Throws<TimeoutException>(() => Shell.ShellExec("/bin/sh", "-c \"sleep 10\"", "", out stdout, out stderr, TimeSpan.FromMilliseconds(500)));
         }
 
         [Fact]

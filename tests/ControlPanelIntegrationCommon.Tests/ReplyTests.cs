@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.Dispatcher;
@@ -120,7 +121,8 @@ namespace ControlPanelIntegrationCommon.Tests
             Assert.Equal(HttpStatusCode.Created, reply.StatusCode);
             Assert.Equal("Made", reply.ReasonPhrase);
             Assert.Equal("application/json", reply.Content.Headers.ContentType.MediaType);
-            Assert.Equal("{\"Data\":{\"Name\":\"site\"}}", await reply.Content.ReadAsStringAsync());
+            // Byte for byte: no byte order mark before the JSON.
+            Assert.Equal("{\"Data\":{\"Name\":\"site\"}}", Encoding.ASCII.GetString(await reply.Content.ReadAsByteArrayAsync()));
         }
 
         [Fact]
