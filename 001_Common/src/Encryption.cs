@@ -45,11 +45,11 @@ namespace Common
             rngCsp.GetBytes(keyBytesLength);
 
             // The count doubles every two years past 2012. A year offset of 4 gives floor(4 / 2) =
-            // 2, so 64000 * 2^2 = 256000.
-            Int32 Iterations = (Int32)((64000 * Math.Pow(2, Math.Floor(((DateTime.Now.Year - 2012) / 2d)))));
+            // 2, so 64000 * 2^2 = 256000. It stops at 2^7 (from 2026), the largest power of two
+            // whose multiplier fits the one byte it is stored in.
+            Int32 Iterations = (Int32)((64000 * Math.Pow(2, Math.Min(7, Math.Floor(((DateTime.Now.Year - 2012) / 2d))))));
             // Only the multiplier is stored, so 256000 is saved as 4. Decrypt rebuilds the count
-            // as 64000 * 4, which holds only while the count is an exact multiple of 64000 under
-            // 256 times.
+            // as 64000 * 4.
             byte iterationsVarFor1Byte = (Byte)(Iterations / 64000);
 
             byte[] plainTextBytes = Encoding.UTF8.GetBytes(plainText);
@@ -63,6 +63,8 @@ namespace Common
             var symmetricKey = new System.Security.Cryptography.AesCryptoServiceProvider();
             symmetricKey.Mode = System.Security.Cryptography.CipherMode.CBC;
 
+            using (passwordKeyDerivation)
+            using (symmetricKey)
             using (var encryptor = symmetricKey.CreateEncryptor(keyBytes, saltBytes))
             {
                 using (var memoryStream = new System.IO.MemoryStream())
@@ -130,6 +132,8 @@ namespace Common
             var symmetricKey = new System.Security.Cryptography.AesCryptoServiceProvider();
             symmetricKey.Mode = System.Security.Cryptography.CipherMode.CBC;
 
+            using (passwordKeyDerivation)
+            using (symmetricKey)
             using (var decryptor = symmetricKey.CreateDecryptor(keyBytes, cipherTextSaltBytes))
             {
                 using (var memoryStream = new System.IO.MemoryStream(cipherTextBytes))
