@@ -129,15 +129,17 @@ namespace ControlPanelIntegrationCommon
             if (String.IsNullOrEmpty(serviceName))
                 throw new ArgumentNullException(serviceName);
 
-            var system = Registry.LocalMachine.OpenSubKey(String.Format("SYSTEM\\CurrentControlSet\\Services\\{0}", serviceName));
-            if (system == null)
+            using (var system = Registry.LocalMachine.OpenSubKey(String.Format("SYSTEM\\CurrentControlSet\\Services\\{0}", serviceName)))
             {
-                exePath = null;
-                return false;
-            }
+                if (system == null)
+                {
+                    exePath = null;
+                    return false;
+                }
 
-            exePath = ((string)system.GetValue("ImagePath")).Replace("\"", "");
-            return true;
+                exePath = ((string)system.GetValue("ImagePath")).Replace("\"", "");
+                return true;
+            }
         }
 
         public static void Install(string serviceName, string displayName, string serviceProcessName, string installPath, string downloadUrl, string configuration)
@@ -189,9 +191,11 @@ namespace ControlPanelIntegrationCommon
             Shell.Exec(DOTNET_INSTALLUTIL_PATH, String.Format("\"{0}\"", servicePath));
 
             Logging.Log.Debug(String.Format("Starting service {0}...", serviceName));
-            ServiceController serviceController = new ServiceController(serviceName);
-            serviceController.Start();
-            serviceController.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromMinutes(3d));
+            using (ServiceController serviceController = new ServiceController(serviceName))
+            {
+                serviceController.Start();
+                serviceController.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromMinutes(3d));
+            }
             Logging.Log.Debug("Service started");
 
             // Using system sc.exe to set service recovery. (Restart after 5s for the first three failures)

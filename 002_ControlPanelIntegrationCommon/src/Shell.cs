@@ -49,25 +49,26 @@ namespace ControlPanelIntegrationCommon
         ErrorDialog = false,
       };
 
-      var process = Process.Start(startInfo);
-
-      // Wait for the process to exit
-      if (timeout != new TimeSpan())
+      using (var process = Process.Start(startInfo))
       {
-        if (process.WaitForExit((int)timeout.TotalMilliseconds) == false)
+        // Wait for the process to exit
+        if (timeout != new TimeSpan())
         {
-          // The process didn't exit, kill it
-          process.Kill();
+          if (process.WaitForExit((int)timeout.TotalMilliseconds) == false)
+          {
+            // The process didn't exit, kill it
+            process.Kill();
 
-          throw new TimeoutException($"ShellExec timed out waiting for process to exist: {exe} {args}");
+            throw new TimeoutException($"ShellExec timed out waiting for process to exist: {exe} {args}");
+          }
         }
+        else
+          // Wait forever
+          process.WaitForExit();
+
+
+        return process.ExitCode;
       }
-      else
-        // Wait forever
-        process.WaitForExit();
-
-
-      return process.ExitCode;
     }
 
     /// <summary>
@@ -84,30 +85,31 @@ namespace ControlPanelIntegrationCommon
         RedirectStandardError = true,
       };
 
-      var process = Process.Start(startInfo);
-
-      var stderrTask = process.StandardError.ReadToEndAsync();
-      var stdoutTask = process.StandardOutput.ReadToEndAsync();
-
-      // Wait for the process to exit
-      if (timeout != new TimeSpan())
+      using (var process = Process.Start(startInfo))
       {
-        if (process.WaitForExit((int)timeout.TotalMilliseconds) == false)
+        var stderrTask = process.StandardError.ReadToEndAsync();
+        var stdoutTask = process.StandardOutput.ReadToEndAsync();
+
+        // Wait for the process to exit
+        if (timeout != new TimeSpan())
         {
-          // The process didn't exit, kill it
-          process.Kill();
+          if (process.WaitForExit((int)timeout.TotalMilliseconds) == false)
+          {
+            // The process didn't exit, kill it
+            process.Kill();
 
-          throw new TimeoutException($"ShellExec timed out waiting for process to exist: {exe} {args}");
+            throw new TimeoutException($"ShellExec timed out waiting for process to exist: {exe} {args}");
+          }
         }
+        else
+          // Wait forever
+          process.WaitForExit();
+
+        stdout = stdoutTask.Result;
+        stderr = stderrTask.Result;
+
+        return process.ExitCode;
       }
-      else
-        // Wait forever
-        process.WaitForExit();
-
-      stdout = stdoutTask.Result;
-      stderr = stderrTask.Result;
-
-      return process.ExitCode;
     }
 
 
@@ -128,32 +130,33 @@ namespace ControlPanelIntegrationCommon
         RedirectStandardInput = true,
       };
 
-      var process = Process.Start(startInfo);
-
-      process.StandardInput.WriteLine(stdin);
-      process.StandardInput.Close();
-      var stderrTask = process.StandardError.ReadToEndAsync();
-      var stdoutTask = process.StandardOutput.ReadToEndAsync();
-
-      // Wait for the process to exit
-      if (timeout != new TimeSpan())
+      using (var process = Process.Start(startInfo))
       {
-        if (process.WaitForExit((int)timeout.TotalMilliseconds) == false)
+        process.StandardInput.WriteLine(stdin);
+        process.StandardInput.Close();
+        var stderrTask = process.StandardError.ReadToEndAsync();
+        var stdoutTask = process.StandardOutput.ReadToEndAsync();
+
+        // Wait for the process to exit
+        if (timeout != new TimeSpan())
         {
-          // The process didn't exit, kill it
-          process.Kill();
+          if (process.WaitForExit((int)timeout.TotalMilliseconds) == false)
+          {
+            // The process didn't exit, kill it
+            process.Kill();
 
-          throw new TimeoutException($"ShellExec timed out waiting for process to exist: {exe} {args}");
+            throw new TimeoutException($"ShellExec timed out waiting for process to exist: {exe} {args}");
+          }
         }
+        else
+          // Wait forever
+          process.WaitForExit();
+
+        stdout = stdoutTask.Result;
+        stderr = stderrTask.Result;
+
+        return process.ExitCode;
       }
-      else
-        // Wait forever
-        process.WaitForExit();
-
-      stdout = stdoutTask.Result;
-      stderr = stderrTask.Result;
-
-      return process.ExitCode;
     }
   }
 
