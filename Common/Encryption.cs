@@ -36,28 +36,28 @@ namespace Common
             Int32 keySize = 256;
 
             // The 16 random bytes serve as the AES IV and match the AES block size.
-            byte[] saltBytes = new byte[16];
-            rngCsp.GetBytes(saltBytes);
+            byte[] initVectorBytes = new byte[16];
+            rngCsp.GetBytes(initVectorBytes);
 
             // The 32 random bytes are the derivation salt, so the same text encrypts differently
             // each time.
-            byte[] keyBytesLength = new byte[32];
-            rngCsp.GetBytes(keyBytesLength);
+            byte[] saltBytes = new byte[32];
+            rngCsp.GetBytes(saltBytes);
 
             // The count doubles every two years past 2012. A year offset of 4 gives floor(4 / 2) =
             // 2, so 64000 * 2^2 = 256000. It stops at 2^7 (from 2026), the largest power of two
             // whose multiplier fits the one byte it is stored in.
-            Int32 Iterations = (Int32)((64000 * Math.Pow(2, Math.Min(7, Math.Floor(((DateTime.Now.Year - 2012) / 2d))))));
+            Int32 iterations = (Int32)((64000 * Math.Pow(2, Math.Min(7, Math.Floor(((DateTime.Now.Year - 2012) / 2d))))));
             // Only the multiplier is stored, so 256000 is saved as 4. Decrypt rebuilds the count
             // as 64000 * 4.
-            byte iterationsVarFor1Byte = (Byte)(Iterations / 64000);
+            byte iterationsMultiplier = (Byte)(iterations / 64000);
 
             byte[] plainTextBytes = Encoding.UTF8.GetBytes(plainText);
 
             var passwordKeyDerivation = new System.Security.Cryptography.PasswordDeriveBytes(passPhrase,
-                                                                                  keyBytesLength,
+                                                                                  saltBytes,
                                                                                   hashAlgorithm,
-                                                                                  Iterations);
+                                                                                  iterations);
             // 256 / 8 = 32 bytes gives an AES-256 key.
             byte[] keyBytes = passwordKeyDerivation.GetBytes(keySize / 8);
             var symmetricKey = new System.Security.Cryptography.AesCryptoServiceProvider();
@@ -65,7 +65,7 @@ namespace Common
 
             using (passwordKeyDerivation)
             using (symmetricKey)
-            using (var encryptor = symmetricKey.CreateEncryptor(keyBytes, saltBytes))
+            using (var encryptor = symmetricKey.CreateEncryptor(keyBytes, initVectorBytes))
             {
                 using (var memoryStream = new System.IO.MemoryStream())
                 {
@@ -80,15 +80,15 @@ namespace Common
                     cryptoStream.Close();
 
                     // https://stackoverflow.com/a/4445312
-                    int combinedLength = 1 + 1 + saltBytes.Length + keyBytesLength.Length + cipherTextBytes.Length;
+                    int combinedLength = 1 + 1 + initVectorBytes.Length + saltBytes.Length + cipherTextBytes.Length;
                     // For example, 20 bytes of plain text pad to 32 bytes of ciphertext, so the
                     // array is 2 + 16 + 32 + 32 = 82 bytes.
                     var combinedArray = new byte[combinedLength];
                     combinedArray[0] = version;
-                    combinedArray[1] = iterationsVarFor1Byte;
-                    System.Buffer.BlockCopy(saltBytes, 0, combinedArray, 2, saltBytes.Length);
-                    System.Buffer.BlockCopy(keyBytesLength, 0, combinedArray, 2 + saltBytes.Length, keyBytesLength.Length);
-                    System.Buffer.BlockCopy(cipherTextBytes, 0, combinedArray, 2 + saltBytes.Length + keyBytesLength.Length, cipherTextBytes.Length);
+                    combinedArray[1] = iterationsMultiplier;
+                    System.Buffer.BlockCopy(initVectorBytes, 0, combinedArray, 2, initVectorBytes.Length);
+                    System.Buffer.BlockCopy(saltBytes, 0, combinedArray, 2 + initVectorBytes.Length, saltBytes.Length);
+                    System.Buffer.BlockCopy(cipherTextBytes, 0, combinedArray, 2 + initVectorBytes.Length + saltBytes.Length, cipherTextBytes.Length);
 
                     return Convert.ToBase64String(combinedArray);
                 }
@@ -108,23 +108,23 @@ namespace Common
             byte[] cipherTextBytesWithSaltAndIterationBytes = Convert.FromBase64String(cipherText);
             byte[] cipherTextVersion = new byte[1];
             byte[] cipherTextIterationsBytes = new byte[1];
-            byte[] cipherTextSaltBytes = new byte[16];
-            byte[] cipherTextKeyBytes = new byte[32];
+            byte[] cipherTextInitVectorBytes = new byte[16];
+            byte[] cipherTextSaltBytes = new byte[32];
 
             // Ciphertext length is the total minus the 1 + 1 + 16 + 32 = 50 header bytes.
-            byte[] cipherTextBytes = new byte[cipherTextBytesWithSaltAndIterationBytes.Length - (cipherTextVersion.Length + cipherTextIterationsBytes.Length + cipherTextSaltBytes.Length + cipherTextKeyBytes.Length)];
+            byte[] cipherTextBytes = new byte[cipherTextBytesWithSaltAndIterationBytes.Length - (cipherTextVersion.Length + cipherTextIterationsBytes.Length + cipherTextInitVectorBytes.Length + cipherTextSaltBytes.Length)];
 
             // Copy each byte group to its buffer
             System.Buffer.BlockCopy(cipherTextBytesWithSaltAndIterationBytes, 0, cipherTextVersion, 0, cipherTextVersion.Length);
             System.Buffer.BlockCopy(cipherTextBytesWithSaltAndIterationBytes, cipherTextVersion.Length, cipherTextIterationsBytes, 0, cipherTextIterationsBytes.Length);
-            System.Buffer.BlockCopy(cipherTextBytesWithSaltAndIterationBytes, cipherTextVersion.Length + cipherTextIterationsBytes.Length, cipherTextSaltBytes, 0, cipherTextSaltBytes.Length);
-            System.Buffer.BlockCopy(cipherTextBytesWithSaltAndIterationBytes, cipherTextVersion.Length + cipherTextIterationsBytes.Length + cipherTextSaltBytes.Length, cipherTextKeyBytes, 0, cipherTextKeyBytes.Length);
-            System.Buffer.BlockCopy(cipherTextBytesWithSaltAndIterationBytes, cipherTextVersion.Length + cipherTextIterationsBytes.Length + cipherTextSaltBytes.Length + cipherTextKeyBytes.Length, cipherTextBytes, 0, cipherTextBytes.Length);
+            System.Buffer.BlockCopy(cipherTextBytesWithSaltAndIterationBytes, cipherTextVersion.Length + cipherTextIterationsBytes.Length, cipherTextInitVectorBytes, 0, cipherTextInitVectorBytes.Length);
+            System.Buffer.BlockCopy(cipherTextBytesWithSaltAndIterationBytes, cipherTextVersion.Length + cipherTextIterationsBytes.Length + cipherTextInitVectorBytes.Length, cipherTextSaltBytes, 0, cipherTextSaltBytes.Length);
+            System.Buffer.BlockCopy(cipherTextBytesWithSaltAndIterationBytes, cipherTextVersion.Length + cipherTextIterationsBytes.Length + cipherTextInitVectorBytes.Length + cipherTextSaltBytes.Length, cipherTextBytes, 0, cipherTextBytes.Length);
 
             // The iteration count must equal the one used in Encrypt, or a different key is
             // derived.
             var passwordKeyDerivation = new System.Security.Cryptography.PasswordDeriveBytes(passPhrase,
-                                                                                  cipherTextKeyBytes,
+                                                                                  cipherTextSaltBytes,
                                                                                   hashAlgorithm,
                                                                                   64000 * cipherTextIterationsBytes[0]);
 
@@ -134,7 +134,7 @@ namespace Common
 
             using (passwordKeyDerivation)
             using (symmetricKey)
-            using (var decryptor = symmetricKey.CreateDecryptor(keyBytes, cipherTextSaltBytes))
+            using (var decryptor = symmetricKey.CreateDecryptor(keyBytes, cipherTextInitVectorBytes))
             {
                 using (var memoryStream = new System.IO.MemoryStream(cipherTextBytes))
                 {
