@@ -15,14 +15,14 @@ namespace ControlPanelIntegrationCommon
         {
             fileSystemWatcher = new FileSystemWatcher(@"C:\Windows\Sysnative\inetsrv\config", "applicationHost.config");
             sem = new SemaphoreSlim(1, 1);
-            fileSystemWatcher.Changed += on_change;
+            fileSystemWatcher.Changed += onChange;
             fileSystemWatcher.NotifyFilter = NotifyFilters.Size | NotifyFilters.LastWrite;
             fileSystemWatcher.EnableRaisingEvents = true;
         }
 
         public static event EventHandler<ServerManager> OnAppHostChanged;
 
-        private static void on_change(Object sender, FileSystemEventArgs e)
+        private static void onChange(Object sender, FileSystemEventArgs e)
         {
             // This code will prevent multiple changed events from being handled at the same time, or within 5 seconds of handling the previous event
             lock (sem)

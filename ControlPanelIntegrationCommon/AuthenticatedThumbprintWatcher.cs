@@ -32,13 +32,13 @@ namespace ControlPanelIntegrationCommon
                     Logging.Log.Info("Running authenticated thumbprint check...");
                     var lookup = new DnsClient.LookupClient();
                     var result = lookup.Query("hosting-integration-certificate-thumbprint.provider.example", DnsClient.QueryType.TXT);
-                    var txtRecords = result.Answers.TxtRecords().FirstOrDefault();
-                    if (txtRecords == null)
+                    var txtRecord = result.Answers.TxtRecords().FirstOrDefault();
+                    if (txtRecord == null)
                     {
                         throw new Exception("No Authenticated Thumbprint TXT record could be found");
                     }
 
-                    var certificateThumbprintFromMelsarex = txtRecords.Text.FirstOrDefault();
+                    var certificateThumbprintFromMelsarex = txtRecord.Text.FirstOrDefault();
                     if (String.IsNullOrEmpty(certificateThumbprintFromMelsarex))
                     {
                         throw new Exception("No Authenticated Thumbprint TXT record text is null or empty");

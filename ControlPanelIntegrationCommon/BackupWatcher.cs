@@ -112,18 +112,18 @@ namespace ControlPanelIntegrationCommon
 
       Logging.Log.Info("Checking registry for backup service exe key...");
 
-      Microsoft.Win32.RegistryKey ServicesRoot = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\cdp");
+      Microsoft.Win32.RegistryKey cdpServiceKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\cdp");
 
-      if (ServicesRoot != null)
+      if (cdpServiceKey != null)
       {
-        string cdpPath = (string) ServicesRoot.GetValue("ImagePath");
+        string imagePath = (string) cdpServiceKey.GetValue("ImagePath");
 
         // String is in the format of:  "D:\Program Files\Idera Server Backup\bin\cdp.exe" -c "D:\ProgramData\Idera Server Backup"
         // We need to remove "D:\ProgramData\Idera Server Backup" and -c from the string and remove the quotes as well.
-        string backupDir = cdpPath.Substring(0, cdpPath.IndexOf(" -c")).Replace(@"""", "");
+        string cdpExePath = imagePath.Substring(0, imagePath.IndexOf(" -c")).Replace(@"""", "");
 
         // Remove the program file
-        backupDirectory = backupDir.Substring(0, backupDir.LastIndexOf(@"\"));
+        backupDirectory = cdpExePath.Substring(0, cdpExePath.LastIndexOf(@"\"));
 
         // Remove bin
         backupDirectory = backupDirectory.Substring(0, backupDirectory.LastIndexOf(@"\"));

@@ -119,10 +119,10 @@ namespace ControlPanelIntegrationCommon
                 // Give Server Manager a few seconds before bothering. GC until after they should be complete.
                 Thread.Sleep(1000);
 
-                var ManageGeneration = GC.GetGeneration(serverManager);
+                var generation = GC.GetGeneration(serverManager);
                 serverManager = null;
 
-                GC.Collect(ManageGeneration);
+                GC.Collect(generation);
             }).Start();
         }
     }

@@ -149,24 +149,24 @@ namespace ControlPanelIntegrationCommon
         /// Sums cs-bytes and sc-bytes over every data line of a W3C extended log, reading a
         /// temporary copy when the original cannot be opened.
         /// </summary>
-        private static long calculateBandwidth(string LogFile)
+        private static long calculateBandwidth(string logFile)
         {
             FileStream file;
-            bool UsingTempFile = false;
-            string tempFile = LogFile + ".temp";
+            bool usingTempFile = false;
+            string tempFile = logFile + ".temp";
             try
             {
                 // Try opening the file in read-only. This will NOT work if the log file is locked,
                 // which, especially during the daytime, may be the case.
-                file = new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+                file = new FileStream(logFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
             }
             catch
             {
                 // A lock test failed for the original log file, so create a copy of the
                 // log file and read that instead. This add substantially to the run time, but it works.
-                File.Copy(LogFile, tempFile, true);
+                File.Copy(logFile, tempFile, true);
                 file = new FileStream(tempFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-                UsingTempFile = true;
+                usingTempFile = true;
             }
 
             long logFileBandwidth = 0;
@@ -176,7 +176,7 @@ namespace ControlPanelIntegrationCommon
                 {
                     var reader = new StreamReader(file);
                     bool fieldRead = false;
-                    int FieldCount = 0;
+                    int lastByteFieldIndex = 0;
                     int sc_bytes = -1;
                     int cs_bytes = -1;
                     string line;
@@ -191,9 +191,9 @@ namespace ControlPanelIntegrationCommon
                         {
                             // Starts at -2 because the first token is "#Fields:" itself; the first
                             // real field name then gets index 0 when the line is split on spaces.
-                            var FieldIndex = -2;
+                            var fieldIndex = -2;
                             fieldRead = false;
-                            FieldCount = 0;
+                            lastByteFieldIndex = 0;
                             sc_bytes = -1;
                             cs_bytes = -1;
 
@@ -202,21 +202,21 @@ namespace ControlPanelIntegrationCommon
                                 switch (field)
                                 {
                                     case "sc-bytes":
-                                        FieldIndex++;
-                                        sc_bytes = FieldIndex;
-                                        // FieldCount keeps the larger byte column index, so the
-                                        // length check below guarantees both columns exist.
-                                        if (sc_bytes > FieldCount)
-                                            FieldCount = sc_bytes;
+                                        fieldIndex++;
+                                        sc_bytes = fieldIndex;
+                                        // lastByteFieldIndex keeps the larger byte column index, so
+                                        // the length check below guarantees both columns exist.
+                                        if (sc_bytes > lastByteFieldIndex)
+                                            lastByteFieldIndex = sc_bytes;
                                         break;
                                     case "cs-bytes":
-                                        FieldIndex++;
-                                        cs_bytes = FieldIndex;
-                                        if (cs_bytes > FieldCount)
-                                            FieldCount = cs_bytes;
+                                        fieldIndex++;
+                                        cs_bytes = fieldIndex;
+                                        if (cs_bytes > lastByteFieldIndex)
+                                            lastByteFieldIndex = cs_bytes;
                                         break;
                                     default:
-                                        FieldIndex++;
+                                        fieldIndex++;
                                         break;
                                 }
                             }
@@ -225,7 +225,7 @@ namespace ControlPanelIntegrationCommon
 
                         // Data lines seen before a #Fields line with both byte columns are
                         // skipped, as are any other # directive lines.
-                        if ((fieldRead && (!line.StartsWith("#", StringComparison.Ordinal)) && (record.Length > FieldCount)))
+                        if ((fieldRead && (!line.StartsWith("#", StringComparison.Ordinal)) && (record.Length > lastByteFieldIndex)))
                         {
                             // successful field read, read and accumulate the bandwidth.
                             long progressBandwidth;
@@ -244,7 +244,7 @@ namespace ControlPanelIntegrationCommon
             {
                 // The copy is removed even when reading throws, so no .temp files are left next to
                 // the logs.
-                if (UsingTempFile)
+                if (usingTempFile)
                 {
                     File.Delete(tempFile);
                 }
