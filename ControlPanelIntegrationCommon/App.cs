@@ -116,7 +116,7 @@ namespace ControlPanelIntegrationCommon
             }
             catch (Exception ex)
             {
-                Logging.Log.Error(ex, String.Format("Unable to start BackupWatcher"));
+                Logging.Log.Error(ex, "Unable to start BackupWatcher");
             }
         }
 
@@ -163,7 +163,7 @@ namespace ControlPanelIntegrationCommon
             }
             catch (Exception ex)
             {
-                Logging.Log.Error(ex, String.Format("Unable to start Statistic Watcher"));
+                Logging.Log.Error(ex, "Unable to start Statistic Watcher");
             }
         }
 
@@ -178,7 +178,7 @@ namespace ControlPanelIntegrationCommon
             }
             catch (Exception ex)
             {
-                Logging.Log.Error(ex, String.Format("Unable to start Site Bandwidth Watcher"));
+                Logging.Log.Error(ex, "Unable to start Site Bandwidth Watcher");
             }
         }
 
@@ -192,10 +192,10 @@ namespace ControlPanelIntegrationCommon
 
             ServiceInit.Initialize(serviceDisplayName, Configuration.Authentication.AllowedClientIPs.ToArray<string>(), Configuration.DynamicConfiguration);
 
-            Boolean isAlreadyCreated = false;
-            Boolean mutextIsNewlyCreated;
-            using (var mutex = new Mutex(true, "AddHttpsEndpoint", out mutextIsNewlyCreated))
-            if (mutextIsNewlyCreated)
+            Boolean obtainedOwnership = false;
+            Boolean mutexIsNewlyCreated;
+            using (var mutex = new Mutex(true, "AddHttpsEndpoint", out mutexIsNewlyCreated))
+            if (mutexIsNewlyCreated)
             {
                 try
                 {
@@ -222,7 +222,7 @@ namespace ControlPanelIntegrationCommon
                 }
                 catch(Exception ex)
                 {
-                    Logging.Log.Error(ex, String.Format("Error Setting Up HTTPS Endpoint and SSL Certificate..."));
+                    Logging.Log.Error(ex, "Error Setting Up HTTPS Endpoint and SSL Certificate...");
                 }
                 finally
                 {
@@ -234,8 +234,8 @@ namespace ControlPanelIntegrationCommon
             {
                 Logging.Log.Debug("Mutex is not new. Waiting 10s for ownership of mutex...");
 
-                isAlreadyCreated = mutex.WaitOne(300000); //wait up to 300s for the mutex
-                if (isAlreadyCreated)
+                obtainedOwnership = mutex.WaitOne(300000); //wait up to 300s for the mutex
+                if (obtainedOwnership)
                 {
                     try
                     {
@@ -262,7 +262,7 @@ namespace ControlPanelIntegrationCommon
                     }
                     catch(Exception ex)
                     {
-                        Logging.Log.Error(ex, String.Format("Error Setting Up HTTPS Endpoint and SSL Certificate..."));
+                        Logging.Log.Error(ex, "Error Setting Up HTTPS Endpoint and SSL Certificate...");
                     }
                     finally
                     {
@@ -403,7 +403,7 @@ namespace ControlPanelIntegrationCommon
                                         , sender
                                         , e.ExceptionObject));
 
-                Logging.Log.Fatal(String.Format("Process is terminating due to unhandled exception"));
+                Logging.Log.Fatal("Process is terminating due to unhandled exception");
             }
             else 
                 Logging.Log.Error(String.Format("Unhandled Exception from '{0}': {1}"
@@ -418,7 +418,7 @@ namespace ControlPanelIntegrationCommon
 
         public void Dispose()
         {
-            String configPath = ConfigurationManager.GetOrCreateConfigDirectory("Application.dat");
+            String configPath = ConfigurationManager.GetOrCreateConfigDirectory(ConfigurationManager.ENCRYPTED_CONFIGURATION_FILENAME);
 
             if (!System.IO.File.Exists(configPath))
             {
@@ -432,10 +432,10 @@ namespace ControlPanelIntegrationCommon
             this.webApp = null;
             Logging.Log.Info("Webserver Stopped");
 
-            Boolean isAlreadyCreated = false;
-            Boolean mutextIsNewlyCreated;
-            using (var mutex = new Mutex(true, "DeleteHttpsEndpoint", out mutextIsNewlyCreated))
-            if (mutextIsNewlyCreated)
+            Boolean obtainedOwnership = false;
+            Boolean mutexIsNewlyCreated;
+            using (var mutex = new Mutex(true, "DeleteHttpsEndpoint", out mutexIsNewlyCreated))
+            if (mutexIsNewlyCreated)
             {
                 try
                 {
@@ -451,8 +451,8 @@ namespace ControlPanelIntegrationCommon
             {
                 Logging.Log.Debug("Mutex is not new. Waiting 10s for ownership of mutex...");
 
-                isAlreadyCreated = mutex.WaitOne(10000); //wait up to 10s for the mutex
-                if (isAlreadyCreated)
+                obtainedOwnership = mutex.WaitOne(10000); //wait up to 10s for the mutex
+                if (obtainedOwnership)
                 {
                     try
                     {

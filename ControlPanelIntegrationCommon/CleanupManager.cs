@@ -13,7 +13,6 @@ namespace ControlPanelIntegrationCommon
     /// </summary>
     public class CleanupManager : IDisposable
     {
-        private const string cleanupTime = "CleanupTime";
         private Timer timer = null;
 
         public void Start()
@@ -45,7 +44,7 @@ namespace ControlPanelIntegrationCommon
                         Logging.Log.Info("Running cleanup tasks...");
 
                         // Perform all cleanup tasks
-                        if (App.Configuration.DynamicConfiguration.TryGetValue("ZipIisLogsDayInterval", out string zipIisLogsDayIntervalString) && int.TryParse(zipIisLogsDayIntervalString, out int dayInterval) && dayInterval > 0)
+                        if (App.Configuration.DynamicConfiguration.TryGetValue(Common.DynamicConfigurationValueNames.ZipIisLogsDayInterval, out string zipIisLogsDayIntervalString) && int.TryParse(zipIisLogsDayIntervalString, out int dayInterval) && dayInterval > 0)
                         {
                             // Each task has its own try/catch, so a failure in one still lets the
                             // later tasks run.
@@ -56,7 +55,7 @@ namespace ControlPanelIntegrationCommon
 
                         // A missing, unparsable or non-positive interval skips this task.
                         // Out-of-range values do not fall back to a default.
-                        if (App.Configuration.DynamicConfiguration.TryGetValue("RemoveIisLogsDayInterval", out string removeIisLogsDayIntervalString) && int.TryParse(removeIisLogsDayIntervalString, out dayInterval) && dayInterval > 0)
+                        if (App.Configuration.DynamicConfiguration.TryGetValue(Common.DynamicConfigurationValueNames.RemoveIisLogsDayInterval, out string removeIisLogsDayIntervalString) && int.TryParse(removeIisLogsDayIntervalString, out dayInterval) && dayInterval > 0)
                         {
                             try { removeIisLogs(dayInterval); }
                             catch (Exception e)
@@ -65,7 +64,7 @@ namespace ControlPanelIntegrationCommon
 
                         // Temp cleanup reuses dayInterval. The value parsed here replaces the one
                         // used for the log tasks.
-                        if (App.Configuration.DynamicConfiguration.TryGetValue("CleanupTempFilesDayInterval", out string cleanupTempFilesDayIntervalString) && int.TryParse(cleanupTempFilesDayIntervalString, out dayInterval) && dayInterval > 0)
+                        if (App.Configuration.DynamicConfiguration.TryGetValue(Common.DynamicConfigurationValueNames.CleanupTempFilesDayInterval, out string cleanupTempFilesDayIntervalString) && int.TryParse(cleanupTempFilesDayIntervalString, out dayInterval) && dayInterval > 0)
                         {
                             // A file in use or a path that can't be accessed is expected in the
                             // temp folder. These are logged below error level, and any other
@@ -92,11 +91,9 @@ namespace ControlPanelIntegrationCommon
                     var randomTime = random.Next(1, 24 * 60);
 
                     Logging.Log.Info($"Adding CleanupTime with value `{randomTime}` to dynamic config...");
-                    // The changed configuration is assigned back to App.Configuration before it is
-                    // written to the encrypted file, so the next tick reads the stored value.
-                    var dynamicConfiguration = App.Configuration.DynamicConfiguration;
-                    dynamicConfiguration[cleanupTime] = randomTime.ToString();
-                    App.Configuration.DynamicConfiguration = dynamicConfiguration;
+                    // The value is set in App.Configuration before it is written to the encrypted
+                    // file, so the next tick reads the stored value.
+                    App.Configuration.DynamicConfiguration[Common.DynamicConfigurationValueNames.CleanupTime] = randomTime.ToString();
                     ConfigurationManager.WriteEncrypted(App.Configuration);
                     Logging.Log.Info("Configuration file updated");
                     Logging.Log.Info("CleanupTime added to dynamic config");

@@ -75,10 +75,9 @@ namespace ControlPanelIntegrationCommon
 
             if (File.Exists(oldLocation))
             {
-                var newConfigFilePath = Path.Combine(CONFIGURATION_BASE_DIRECTORY, Process.GetCurrentProcess().ProcessName, JSON_CONFIGURATION_FILENAME);
-                // Moves into the same ProgramData folder that GetOrCreateConfigDirectory created
-                // above; File.Move throws if a file is already there.
-                File.Move(oldLocation, newConfigFilePath);
+                // Moves into the ProgramData folder that GetOrCreateConfigDirectory created above;
+                // File.Move throws if a file is already there.
+                File.Move(oldLocation, newLocation);
             }
 
             return newLocation;
@@ -92,8 +91,7 @@ namespace ControlPanelIntegrationCommon
 
             if (File.Exists(oldLocation))
             {
-                var newConfigFilePath = Path.Combine(CONFIGURATION_BASE_DIRECTORY, Process.GetCurrentProcess().ProcessName, ENCRYPTED_CONFIGURATION_FILENAME);
-                File.Move(oldLocation, newConfigFilePath);
+                File.Move(oldLocation, newLocation);
             }
 
             return newLocation;

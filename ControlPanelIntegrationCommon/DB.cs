@@ -119,7 +119,7 @@ namespace ControlPanelIntegrationCommon
                 {
                     // Entered inside the try so the finally always releases it.
                     readerWriterLock.EnterWriteLock();
-                    using (var connection = new SQLiteConnection($@"{LOG_CONNECTION_STRING}"))
+                    using (var connection = new SQLiteConnection(LOG_CONNECTION_STRING))
                     using (var command = new SQLiteCommand(query, connection))
                     {
                         connection.Open();
@@ -145,7 +145,7 @@ namespace ControlPanelIntegrationCommon
                 try
                 {
                     readerWriterLock.EnterWriteLock();
-                    using (var connection = new SQLiteConnection($@"{LOG_CONNECTION_STRING}"))
+                    using (var connection = new SQLiteConnection(LOG_CONNECTION_STRING))
                     using (var command = new SQLiteCommand(query, connection))
                     {
                         connection.Open();
@@ -171,7 +171,7 @@ namespace ControlPanelIntegrationCommon
                 try
                 {
                     readerWriterLock.EnterReadLock();
-                    using (var connection = new SQLiteConnection($@"{LOG_CONNECTION_STRING}"))
+                    using (var connection = new SQLiteConnection(LOG_CONNECTION_STRING))
                     using (var command = new SQLiteCommand(query, connection))
                     {
                         connection.Open();
@@ -215,7 +215,7 @@ namespace ControlPanelIntegrationCommon
                 try
                 {
                     readerWriterLock.EnterWriteLock();
-                    using (var connection = new SQLiteConnection($@"{LOG_CONNECTION_STRING}"))
+                    using (var connection = new SQLiteConnection(LOG_CONNECTION_STRING))
                     using (var command = new SQLiteCommand(query, connection))
                     {
                         connection.Open();
@@ -244,7 +244,7 @@ namespace ControlPanelIntegrationCommon
                 try
                 {
                     readerWriterLock.EnterReadLock();
-                    using (var connection = new SQLiteConnection($@"{LOG_CONNECTION_STRING}"))
+                    using (var connection = new SQLiteConnection(LOG_CONNECTION_STRING))
                     {
                         connection.Open();
                         using (var command = new SQLiteCommand(query, connection))
@@ -290,7 +290,7 @@ namespace ControlPanelIntegrationCommon
                 try
                 {
                     readerWriterLock.EnterReadLock();
-                    using (var connection = new SQLiteConnection($@"{LOG_CONNECTION_STRING}"))
+                    using (var connection = new SQLiteConnection(LOG_CONNECTION_STRING))
                     {
                         connection.Open();
                         using (var command = new SQLiteCommand(query, connection))
@@ -337,7 +337,7 @@ namespace ControlPanelIntegrationCommon
                 try
                 {
                     readerWriterLock.EnterWriteLock();
-                    using (var connection = new SQLiteConnection($@"{LOG_CONNECTION_STRING}"))
+                    using (var connection = new SQLiteConnection(LOG_CONNECTION_STRING))
                     using (var command = new SQLiteCommand(query, connection))
                     {
                         foreach (var kvp in fieldsValues)
@@ -370,7 +370,7 @@ namespace ControlPanelIntegrationCommon
                 try
                 {
                     readerWriterLock.EnterWriteLock();
-                    using (var connection = new SQLiteConnection($@"{LOG_CONNECTION_STRING}"))
+                    using (var connection = new SQLiteConnection(LOG_CONNECTION_STRING))
                     using (var command = new SQLiteCommand(query, connection))
                     {
                         connection.Open();

@@ -129,15 +129,15 @@ namespace ControlPanelIntegrationCommon
             if (String.IsNullOrEmpty(serviceName))
                 throw new ArgumentNullException(serviceName);
 
-            using (var system = Registry.LocalMachine.OpenSubKey(String.Format("SYSTEM\\CurrentControlSet\\Services\\{0}", serviceName)))
+            using (var serviceKey = Registry.LocalMachine.OpenSubKey(String.Format("SYSTEM\\CurrentControlSet\\Services\\{0}", serviceName)))
             {
-                if (system == null)
+                if (serviceKey == null)
                 {
                     exePath = null;
                     return false;
                 }
 
-                exePath = ((string)system.GetValue("ImagePath")).Replace("\"", "");
+                exePath = ((string)serviceKey.GetValue("ImagePath")).Replace("\"", "");
                 return true;
             }
         }
@@ -159,7 +159,7 @@ namespace ControlPanelIntegrationCommon
                 InstallSfxPackage(installPackagePath, installPath);
                 Logging.Log.Info("SFX package files installed");
 
-                var configPath = Path.Combine(installPath, "Application.json");
+                var configPath = Path.Combine(installPath, ConfigurationManager.JSON_CONFIGURATION_FILENAME);
                 Logging.Log.Info(String.Format("Writing configuration file to [{0}]...", configPath));
                 WriteConfigurationFile(configPath, configuration);
                 Logging.Log.Info("Configuration file written");
@@ -199,10 +199,10 @@ namespace ControlPanelIntegrationCommon
             Logging.Log.Debug("Service started");
 
             // Using system sc.exe to set service recovery. (Restart after 5s for the first three failures)
-            string exe_output = Shell.Exec(SC_EXE_PATH, String.Format("failure {0} reset= 86400 actions= restart/5000/restart/5000/restart/5000", serviceName));
-            if (!exe_output.Contains("ChangeServiceConfig2 SUCCESS"))
+            string scOutput = Shell.Exec(SC_EXE_PATH, String.Format("failure {0} reset= 86400 actions= restart/5000/restart/5000/restart/5000", serviceName));
+            if (!scOutput.Contains("ChangeServiceConfig2 SUCCESS"))
             {
-                Logging.Log.Error(String.Format("Error setting service failure actions for [{0}] service: {1}", serviceName, exe_output));
+                Logging.Log.Error(String.Format("Error setting service failure actions for [{0}] service: {1}", serviceName, scOutput));
             }
         }
 
@@ -241,23 +241,23 @@ namespace ControlPanelIntegrationCommon
                     throw;
                 }
 
-                var appConfigPath = Path.Combine(destinationBackupPath, "Application.dat");
+                var appConfigPath = Path.Combine(destinationBackupPath, ConfigurationManager.ENCRYPTED_CONFIGURATION_FILENAME);
                 if (File.Exists(appConfigPath))
                 {
-                    Logging.Log.Info(String.Format("Copying configuration file from backup of destination directory..."));
-                    File.Copy(appConfigPath, Path.Combine(destinationPath, "Application.dat"));
+                    Logging.Log.Info("Copying configuration file from backup of destination directory...");
+                    File.Copy(appConfigPath, Path.Combine(destinationPath, ConfigurationManager.ENCRYPTED_CONFIGURATION_FILENAME));
                     Logging.Log.Info("Configuration file copied");
                 }
 
                 var backupLogDirectoryPath = Path.Combine(destinationBackupPath, "Logs");
                 if (Directory.Exists(backupLogDirectoryPath))
                 {
-                    Logging.Log.Info(String.Format("Moving 'Logs' directory from backup of destination directory..."));
+                    Logging.Log.Info("Moving 'Logs' directory from backup of destination directory...");
                     Directory.Move(backupLogDirectoryPath, Path.Combine(destinationPath, "Logs"));
                     Logging.Log.Info("The 'Logs' directory has been moved");
                 }
 
-                Logging.Log.Info(String.Format("Removing backup of destination directory..."));
+                Logging.Log.Info("Removing backup of destination directory...");
                 Directory.Delete(destinationBackupPath, true);
                 Logging.Log.Info("Backup of destination directory removed");
             }
@@ -349,7 +349,7 @@ namespace ControlPanelIntegrationCommon
 
                             try
                             {
-                                var configPath = Path.Combine(destinationPath, "Application.json");
+                                var configPath = Path.Combine(destinationPath, ConfigurationManager.JSON_CONFIGURATION_FILENAME);
                                 if (!String.IsNullOrEmpty(configuration))
                                 {
                                     Logging.Log.Info(String.Format("Writing configuration file to [{0}]...", configPath));
@@ -453,7 +453,7 @@ namespace ControlPanelIntegrationCommon
 
                             try
                             {
-                                var configPath = Path.Combine(destinationPath, "Application.json");
+                                var configPath = Path.Combine(destinationPath, ConfigurationManager.JSON_CONFIGURATION_FILENAME);
                                 if (!String.IsNullOrEmpty(configuration))
                                 {
                                     Logging.Log.Info(String.Format("Writing configuration file to [{0}]...", configPath));
