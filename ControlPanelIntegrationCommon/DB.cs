@@ -41,7 +41,7 @@ namespace ControlPanelIntegrationCommon
         /// </summary>
         private static string LOG_DATABASE_PATH = $@"C:\ProgramData\{System.Diagnostics.Process.GetCurrentProcess().ProcessName}\integrationtools.db";
 
-        private static string LOG_CONNECTION_STRING = $@"Data Source=C:\ProgramData\{System.Diagnostics.Process.GetCurrentProcess().ProcessName}\integrationtools.db;Version=3;";
+        internal static string LOG_CONNECTION_STRING = $@"Data Source=C:\ProgramData\{System.Diagnostics.Process.GetCurrentProcess().ProcessName}\integrationtools.db;Version=3;";
         
         /// <summary>
         /// The base tables are created only when the database file is missing.

@@ -3,7 +3,6 @@ using NLog.Config;
 using NLog.Targets;
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 
 namespace ControlPanelIntegrationCommon
@@ -36,8 +35,7 @@ namespace ControlPanelIntegrationCommon
             var databaseTarget = new DatabaseTarget("database")
             {
                 DBProvider = "System.Data.SQLite.SQLiteConnection, System.Data.SQLite",
-                // The same database file as DB's.
-                ConnectionString = $@"Data Source=C:\ProgramData\{Process.GetCurrentProcess().ProcessName}\integrationtools.db;Version=3;",
+                ConnectionString = DB.LOG_CONNECTION_STRING,
                 CommandText = $"INSERT INTO LogEntries ({string.Join(",", columns.Keys)}) VALUES ({string.Join(",", columns.Keys.Select(c => "@" + c))})"
             };
             foreach (var column in columns)
